@@ -57,7 +57,8 @@ namespace BEHC32Service
             CIA_CSS.ICSS_Server css = new CSS_ServerClass();
 
             csc.gSession = css.Session;
-            Marshal.ReleaseComObject(css);
+            if (Marshal.IsComObject(css))
+                Marshal.ReleaseComObject(css);
             if (csc.gSession == null)
             {
                 throw new ApplicationException("BEHC32TcpSerice: Unable to access Session object.");
@@ -133,7 +134,8 @@ namespace BEHC32Service
                     {
                         try
                         {
-                            Marshal.ReleaseComObject(csc.gSession);
+                            if (Marshal.IsComObject(csc.gSession))
+                                Marshal.ReleaseComObject(csc.gSession);
                         }
                         catch (Exception ex)
                         {
@@ -285,6 +287,7 @@ namespace BEHC32Service
             }
 
             listenerSocket.Close();
+            started.Set();
             stopped.Set();
         }
 
@@ -451,8 +454,8 @@ namespace BEHC32Service
             }
             else
             {
-                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
-                    new AsyncCallback(RequestCallback), state);
+                // the client closed the connection
+                handler.Close();
             }
         }
 
