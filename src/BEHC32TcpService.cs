@@ -261,8 +261,8 @@ namespace BEHC32Service
             {
                 listenerSocket.Bind(localEndPoint);
                 csc.Port = (((IPEndPoint)listenerSocket.LocalEndPoint).Port).ToString();
-                started.Set();
                 listenerSocket.Listen(10);
+                started.Set();
 
                 while (!stopping)
                 {
