@@ -577,10 +577,6 @@ namespace BEHC32Service
                             // Create a DES encryptor from the DES instance.
                             desEncryptor = objDES.CreateEncryptor();
 
-                            // Ensure that the crypto stream can be reused repeatedly
-                            if(!desEncryptor.CanReuseTransform)
-                                throw new ApplicationException("GARRALIN BEHC32TcpService: Encryptor is not reusable!");
-
                             // Write the encrypted bytes to the CryptoStream;
                             //  closing the stream ends the encryption process.
                             try
@@ -657,6 +653,9 @@ namespace BEHC32Service
                             fs = new FileStream(@"C:\c32\" + fileName + ".html", FileMode.Create, FileAccess.Write);
                             try
                             {
+                                // each file is encrypted from the key and IV: a transform that can't be reused is taken anew
+                                if (!desEncryptor.CanReuseTransform)
+                                    desEncryptor = objDES.CreateEncryptor();
                                 cs = new CryptoStream(fs, desEncryptor, CryptoStreamMode.Write);
                                 cs.Write(clearBytes, 0, clearBytes.Length);
                             }
@@ -702,6 +701,9 @@ namespace BEHC32Service
                             fs = new FileStream(@"C:\c32\Xml-" + fileName + ".html", FileMode.Create, FileAccess.Write);
                             try
                             {
+                                // each file is encrypted from the key and IV: a transform that can't be reused is taken anew
+                                if (!desEncryptor.CanReuseTransform)
+                                    desEncryptor = objDES.CreateEncryptor();
                                 cs = new CryptoStream(fs, desEncryptor, CryptoStreamMode.Write);
                                 cs.Write(clearBytes, 0, clearBytes.Length);
                             }

@@ -8,7 +8,7 @@
       <body>
         <h1><xsl:value-of select="n1:title"/></h1>
         <xsl:for-each select="n1:recordTarget/n1:patientRole/n1:patient/n1:name">
-          <h2>Patient: <xsl:value-of select="n1:prefix"/><xsl:text> </xsl:text><xsl:value-of select="n1:given"/><xsl:text> </xsl:text><xsl:value-of select="n1:family"/></h2>
+          <h2>Patient: <xsl:value-of select="n1:given"/><xsl:text> </xsl:text><xsl:value-of select="n1:family"/></h2>
         </xsl:for-each>
         <xsl:for-each select="n1:component/n1:structuredBody//n1:section">
           <h3><xsl:value-of select="n1:title"/></h3>
