@@ -22,15 +22,11 @@ static class Xsltc
             else
                 xslFile = arg;
         }
-        if (xslFile == null)
+        if (className == null || outFile == null || xslFile == null)
         {
             Console.Error.WriteLine("usage: xsltc /class:<name> /out:<assembly.dll> <stylesheet.xsl>");
             return 1;
         }
-        if (className == null)
-            className = Path.GetFileNameWithoutExtension(xslFile);
-        if (outFile == null)
-            outFile = Path.ChangeExtension(xslFile, ".dll");
         outFile = Path.GetFullPath(outFile);
 
         AssemblyName name = new AssemblyName(Path.GetFileNameWithoutExtension(outFile));
