@@ -762,16 +762,23 @@ namespace BEHC32Service
             }
             else //it's the negative ack
             {
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml(state.attachments[0]);
+                try
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(state.attachments[0]);
 
-                XmlNode rsNode = FindElement(doc.DocumentElement, "ErrorText");
-                string code = rsNode.FirstChild.Value;
-                rsNode = FindElement(doc.DocumentElement, "ErrorCode");
-                string value = rsNode.FirstChild.Value;
-                doc = null;
+                    XmlNode rsNode = FindElement(doc.DocumentElement, "ErrorText");
+                    string code = rsNode.FirstChild.Value;
+                    rsNode = FindElement(doc.DocumentElement, "ErrorCode");
+                    string value = rsNode.FirstChild.Value;
+                    doc = null;
 
-                csc.gSession.EventFireLocal("C32Error", state.msgId + "^" + value + "^" + code);
+                    csc.gSession.EventFireLocal("C32Error", state.msgId + "^" + value + "^" + code);
+                }
+                catch (Exception ex)
+                {
+                    csc.gSession.EventFireLocal("C32Error", state.msgId + "^" + "-1" + "^" + ex.Message);
+                }
             }
             return true;
         }

@@ -38,6 +38,7 @@ public class ReplyTests : IDisposable
         using (TcpClient client = new TcpClient())
         {
             client.Connect(IPAddress.Loopback, int.Parse(ipPort.Split(':')[1]));
+            client.ReceiveTimeout = 10000;
             byte[] request = Encoding.UTF8.GetBytes("POST /C32ReplyServiceSpace HTTP/1.1\r\nHost: " + ipPort + "\r\n" + headers + "\r\n" + body);
             client.GetStream().Write(request, 0, request.Length);
             return new StreamReader(client.GetStream()).ReadToEnd();
@@ -106,6 +107,10 @@ public class ReplyTests : IDisposable
 
         Assert.Equal("HTTP/1.1 202 Accepted\r\n\r\n", response);
         WaitForEvent("C32Error: urn:uuid:" + Id + "^42^Patient not found" + Environment.NewLine);
+
+        Assert.Equal("HTTP/1.1 202 Accepted\r\n\r\n", PostParts("Content-Type: application/xop+xml\r\nContent-Id: <0.soap@c32>\r\n\r\n"
+            + string.Format(Soap, "<Ack><ErrorText>Patient not found</ErrorText></Ack>")));
+        WaitForEvent("C32Error: urn:uuid:" + Id + "^-1^");
     }
 
     [Fact]
