@@ -480,7 +480,7 @@ namespace BEHC32Service
                 {
                     state.sb.Remove(0, boundaryOffset + state.boundaryString.Length);
                     content = state.sb.ToString();
-                    if (content.Substring(0, 2).CompareTo("--") == 0)
+                    if (content.Length < 2 || content.Substring(0, 2).CompareTo("--") == 0)
                         break; //eof
                     Regex rxCid = new Regex(@"Content-Id:\s*(?<1>\S+)\s*", RegexOptions.Compiled);
                     Match cidMatch = rxCid.Match(content);
@@ -524,6 +524,7 @@ namespace BEHC32Service
                 else
                 {
                     content = "";
+                    state.sb.Length = 0;
                 }
             } while (state.sb.Length > 0);
             SendResponse(handler, "HTTP/1.1 202 Accepted\r\n\r\n");

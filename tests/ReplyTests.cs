@@ -111,6 +111,14 @@ public class ReplyTests : IDisposable
         Assert.Equal("HTTP/1.1 202 Accepted\r\n\r\n", PostParts("Content-Type: application/xop+xml\r\nContent-Id: <0.soap@c32>\r\n\r\n"
             + string.Format(Soap, "<Ack><ErrorText>Patient not found</ErrorText></Ack>")));
         WaitForEvent("C32Error: urn:uuid:" + Id + "^-1^");
+
+        string unclosed = "--MIMEBoundary_1\r\nContent-Id: <0.soap@c32>\r\n\r\n"
+            + string.Format(Soap, "<Ack><ErrorCode>7</ErrorCode><ErrorText>Record locked</ErrorText></Ack>") + "\r\n--MIMEBoundary_1";
+        Assert.Equal("HTTP/1.1 202 Accepted\r\n\r\n", Post(ContentType + "Content-Length: " + unclosed.Length + "\r\n", unclosed));
+        WaitForEvent("C32Error: urn:uuid:" + Id + "^7^Record locked" + Environment.NewLine);
+
+        Assert.Equal("HTTP/1.1 202 Accepted\r\n\r\n", Post(ContentType + "Content-Length: 5\r\n", "parts"));
+        WaitForEvent("C32Error: ^-1^");
     }
 
     [Fact]
