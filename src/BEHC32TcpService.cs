@@ -178,6 +178,8 @@ namespace BEHC32Service
         // Receive buffer.
         public byte[] buffer = new byte[BufferSize];
         public StringBuilder sb = new StringBuilder();
+        // Decodes the UTF-8 bytes, keeping a character split across reads until its end arrives.
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
         // These contain the pieces of the Multipart/Related
         // message text (headers, contents, and attachments)
         public List<string> headers = new List<string>();
@@ -329,7 +331,8 @@ namespace BEHC32Service
             //Process the data
             if (bytesRead > 0)
             {
-                state.sb.Append(Encoding.UTF8.GetString(state.buffer, 0, bytesRead));
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                state.sb.Append(chars, 0, state.decoder.GetChars(state.buffer, 0, bytesRead, chars, 0));
                 content = state.sb.ToString();
                 do
                 {
@@ -421,7 +424,7 @@ namespace BEHC32Service
                                 if (headerLength == 0)
                                 {
                                     state.sb.Remove(0, 2);
-                                    state.bodyLengthLeft = state.contentLength - state.sb.Length;
+                                    state.bodyLengthLeft = state.contentLength - Encoding.UTF8.GetByteCount(state.sb.ToString());
                                     state.receiverState = ProcessBodyContent(ar) ? 4 : 3;
                                 }
                                 else
@@ -434,7 +437,7 @@ namespace BEHC32Service
                             break;
 
                         case 3:
-                            state.bodyLengthLeft -= bytesRead;
+                            state.bodyLengthLeft = state.contentLength - Encoding.UTF8.GetByteCount(content);
                             if (ProcessBodyContent(ar))
                                 state.receiverState = 4;
                             break;

@@ -76,8 +76,9 @@ public class ReplyTests : IDisposable
         StringBuilder ccd = new StringBuilder("<ClinicalDocument xmlns=\"urn:hl7-org:v3\"><title>Continuity of Care Document</title>"
             + "<recordTarget><patientRole><patient><name><given>Ada</given><family>Lovelace</family></name></patient></patientRole></recordTarget>"
             + "<component><structuredBody>");
+        // multi-byte UTF-8: in the first read, and one character split across reads (at byte 4096 of the request)
         for (int i = 1; i <= 30; i++)
-            ccd.Append("<component><section><title>Section " + i + "</title><text>Narrative of section " + i + ".</text></section></component>");
+            ccd.Append("<component><section><title>Section " + i + "</title><text>Narrative of section " + i + ", Ιστορικό.</text></section></component>");
         ccd.Append("</structuredBody></component></ClinicalDocument>");
         Assert.True(ccd.Length > 3 * 1024);
 
@@ -92,7 +93,7 @@ public class ReplyTests : IDisposable
         Assert.Contains("<h1>Continuity of Care Document</h1>", html);
         Assert.Contains("Patient: Ada Lovelace", html);
         Assert.Contains("<h3>Section 30</h3>", html);
-        Assert.Contains("<div>Narrative of section 30.</div>", html);
+        Assert.Contains("<div>Narrative of section 30, Ιστορικό.</div>", html);
         string lists = Decrypt("C:/c32/Xml-" + Id + ".html");
         Assert.Contains("<li><b>ClinicalDocument</b>", lists);
         Assert.Contains("<li><b>section</b>", lists);
