@@ -34,6 +34,15 @@ public class ListenerTests
         Assert.True(Accepts(second));
         Assert.False(Accepts(first));
 
+        // a client that closes its side gets the connection closed, not received from forever
+        using (TcpClient client = new TcpClient())
+        {
+            client.Connect(IPAddress.Loopback, int.Parse(second.Split(':')[1]));
+            client.Client.Shutdown(SocketShutdown.Send);
+            client.ReceiveTimeout = 10000;
+            Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+        }
+
         service.Dispose();
         Assert.False(Accepts(second));
     }
