@@ -35,6 +35,7 @@ namespace BEHC32Service
                 stopped.WaitOne();
                 t.Join();
                 t = null;
+                csc.listener.allDone.Close();
                 ListenerStarted.Reset();
                 needStop.Reset();
                 stopped.Reset();
@@ -487,7 +488,7 @@ namespace BEHC32Service
                         break; //eof
                     Regex rxCid = new Regex(@"Content-Id:\s*(?<1>\S+)\s*", RegexOptions.Compiled);
                     Match cidMatch = rxCid.Match(content);
-                    if (cidMatch.Success)
+                    if (cidMatch.Success && content.Contains("\r\n\r\n"))
                     {
                         string cid = cidMatch.Groups[1].ToString();
                         int headOffset = content.IndexOf("\r\n\r\n");
