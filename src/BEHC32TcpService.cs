@@ -263,7 +263,7 @@ namespace BEHC32Service
             try
             {
                 listenerSocket.Bind(localEndPoint);
-                csc.Port = (((IPEndPoint)listenerSocket.LocalEndPoint).Port).ToString();
+                csc.Port = ((IPEndPoint)listenerSocket.LocalEndPoint).Port.ToString();
                 listenerSocket.Listen(10);
                 started.Set();
 
@@ -593,7 +593,7 @@ namespace BEHC32Service
                             {
                                 if (cs != null)
                                 {
-                                    ((IDisposable)cs).Dispose();
+                                    cs.Dispose();
                                     cs.Close();
                                     cs = null;
                                 }
@@ -603,7 +603,7 @@ namespace BEHC32Service
                         {
                             if (fs != null)
                             {
-                                ((IDisposable)fs).Dispose();
+                                fs.Dispose();
                                 fs.Close();
                                 fs = null;
                             }
@@ -621,7 +621,7 @@ namespace BEHC32Service
                         {
                             if (memDoc != null)
                             {
-                                ((IDisposable)memDoc).Dispose();
+                                memDoc.Dispose();
                                 memDoc.Close();
                                 memDoc = null;
                             }
@@ -646,7 +646,7 @@ namespace BEHC32Service
                         {
                             if (memStrm != null)
                             {
-                                ((IDisposable)memStrm).Dispose();
+                                memStrm.Dispose();
                                 memStrm.Close();
                                 memStrm = null;
                             }
@@ -667,14 +667,14 @@ namespace BEHC32Service
                             finally
                             {
                                 cs.Close();
-                                ((IDisposable)cs).Dispose();
+                                cs.Dispose();
                                 cs = null;
                             }
                         }
                         finally
                         {
                             fs.Close();
-                            ((IDisposable)fs).Dispose();
+                            fs.Dispose();
                             fs = null;
                         }
 
@@ -694,7 +694,7 @@ namespace BEHC32Service
                         {
                             if (memStrm != null)
                             {
-                                ((IDisposable)memStrm).Dispose();
+                                memStrm.Dispose();
                                 memStrm.Close();
                                 memStrm = null;
                             }
@@ -715,7 +715,7 @@ namespace BEHC32Service
                             finally
                             {
                                 cs.Close();
-                                ((IDisposable)cs).Dispose();
+                                cs.Dispose();
                                 cs = null;
                             }
                         }
@@ -724,7 +724,7 @@ namespace BEHC32Service
                             if (fs != null)
                             {
                                 fs.Close();
-                                ((IDisposable)fs).Dispose();
+                                fs.Dispose();
                                 fs = null;
                             }
                         }
@@ -737,7 +737,7 @@ namespace BEHC32Service
                         if (objDES != null)
                         {
                             objDES.Clear();
-                            ((IDisposable)objDES).Dispose();
+                            objDES.Dispose();
                             objDES = null;
                         }
                     }
@@ -759,7 +759,7 @@ namespace BEHC32Service
                     if (objDES != null)
                     {
                         objDES.Clear();
-                        ((IDisposable)objDES).Dispose();
+                        objDES.Dispose();
                         objDES = null;
                     }
                 }
