@@ -773,12 +773,12 @@ namespace BEHC32Service
                     doc.LoadXml(state.attachments[0]);
 
                     XmlNode rsNode = FindElement(doc.DocumentElement, "ErrorText");
-                    string code = rsNode.FirstChild.Value;
+                    string errorText = rsNode.FirstChild.Value;
                     rsNode = FindElement(doc.DocumentElement, "ErrorCode");
-                    string value = rsNode.FirstChild.Value;
+                    string errorCode = rsNode.FirstChild.Value;
                     doc = null;
 
-                    csc.gSession.EventFireLocal("C32Error", state.msgId + "^" + value + "^" + code);
+                    csc.gSession.EventFireLocal("C32Error", state.msgId + "^" + errorCode + "^" + errorText);
                 }
                 catch (Exception ex)
                 {
