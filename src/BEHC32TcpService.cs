@@ -207,10 +207,10 @@ namespace BEHC32Service
         private bool stopping = false;
         private Socket listenerSocket;
 
-        public AsynchronousSocketListener(ManualResetEvent nedStop, ManualResetEvent startedEvent, ManualResetEvent stoped, C32ServiceContext context)
+        public AsynchronousSocketListener(ManualResetEvent needStopEvent, ManualResetEvent startedEvent, ManualResetEvent stoppedEvent, C32ServiceContext context)
         {
-            needStop = nedStop;
-            stopped = stoped;
+            needStop = needStopEvent;
+            stopped = stoppedEvent;
             started = startedEvent;
             csc = context;
         }
@@ -370,7 +370,7 @@ namespace BEHC32Service
                         
                         case 1:
                             //read headers
-                            int headerLength = content.IndexOf("\r\n"); ;
+                            int headerLength = content.IndexOf("\r\n");
                             if (headerLength > 0)
                             {
                                 string headerStr = content.Substring(0, headerLength);
