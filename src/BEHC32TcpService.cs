@@ -333,7 +333,8 @@ namespace BEHC32Service
             if (bytesRead > 0)
             {
                 char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
-                state.sb.Append(chars, 0, state.decoder.GetChars(state.buffer, 0, bytesRead, chars, 0));
+                int charsRead = state.decoder.GetChars(state.buffer, 0, bytesRead, chars, 0);
+                state.sb.Append(chars, 0, charsRead);
                 content = state.sb.ToString();
                 do
                 {
@@ -438,7 +439,7 @@ namespace BEHC32Service
                             break;
 
                         case 3:
-                            state.bodyLengthLeft = state.contentLength - Encoding.UTF8.GetByteCount(content);
+                            state.bodyLengthLeft -= Encoding.UTF8.GetByteCount(chars, 0, charsRead);
                             if (ProcessBodyContent(ar))
                                 state.receiverState = 4;
                             break;
