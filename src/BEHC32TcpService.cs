@@ -489,10 +489,10 @@ namespace BEHC32Service
                         break; //eof
                     Regex rxCid = new Regex(@"Content-Id:\s*(?<1>\S+)\s*", RegexOptions.Compiled);
                     Match cidMatch = rxCid.Match(content);
-                    if (cidMatch.Success && content.Contains("\r\n\r\n"))
+                    int headOffset = content.IndexOf("\r\n\r\n");
+                    if (cidMatch.Success && headOffset > -1)
                     {
                         string cid = cidMatch.Groups[1].ToString();
-                        int headOffset = content.IndexOf("\r\n\r\n");
                         state.sb.Remove(0, headOffset + 4);
                         content = state.sb.ToString();
                         string cBody;
